@@ -1,0 +1,255 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+using HDAPlugin;
+
+public class AppWrapper
+{
+    public AppPlugin m_drv;
+
+    public static int NewPlugin(int mode)
+    {
+        AppPlugin obj = null;
+        int handle;
+        IntPtr ptr;
+        PluginUse m = (PluginUse)(mode);
+
+        obj = new AppPlugin(m);
+        // GCHandle.Alloc makes a normal handle that keeps the plugin alive until ReleasePlugin
+        // frees it; the handle value is the only reference native code holds.
+        ptr = (IntPtr)GCHandle.Alloc(obj);
+        // The handle is cut to a 32-bit int, so this bridge assumes a 32-bit process; on 64-bit
+        // the pointer could be truncated.
+        handle = (int)ptr;
+
+        return handle;
+    }
+
+    public static void ReleasePlugin(int PluginHnd)
+    {
+        IntPtr ptr = new IntPtr(PluginHnd);
+        GCHandle handle = (GCHandle)ptr;
+        
+
+        // Freeing the handle lets the plugin be collected; any later call with the same int is
+        // invalid.
+        handle.Free();
+    }
+
+    public static unsafe int Advise(int PluginHnd, AOSServer* ownerServer, IAOSCP* owner)
+    {
+        AppCallback obj = null;
+        AppPlugin plugin = null;
+
+        IntPtr ptr;
+        int handle;
+
+        IntPtr ptr2 = new IntPtr(PluginHnd);
+        GCHandle handle2 = (GCHandle)ptr2;
+        
+        plugin = (AppPlugin)handle2.Target;
+        
+        obj = new AppCallback(plugin, ownerServer, owner);
+
+        // The callback object gets its own handle so its delegates stay reachable while the plugin
+        // calls them; Unadvise never frees this handle.
+        ptr = (IntPtr)GCHandle.Alloc(obj);
+        handle = (int)ptr;
+
+        return handle;
+    }
+
+    public static int Unadvise(int PluginHnd)
+    {
+        AppPlugin obj = null;
+
+        int handle;
+
+        IntPtr ptr = new IntPtr(PluginHnd);
+        GCHandle handle1 = (GCHandle)ptr;
+        
+        obj = (AppPlugin)handle1.Target;
+        obj.UndefineCallbacks();
+
+        // Unadvise always reports 0 whatever happens, and it does not release the callback handle
+        // made by Advise.
+        handle = 0;
+
+        return handle;
+    }
+
+    public static int NewBrowser()
+    {
+        AppBrowser obj = null;
+        obj = new AppBrowser();
+        int handle;
+        IntPtr ptr;
+        ptr = (IntPtr) GCHandle.Alloc(obj);
+        handle = (int)ptr;
+
+        return handle;
+    }
+
+    public static void ReleaseBrowser(int PluginHnd)
+    {
+        IntPtr ptr = new IntPtr(PluginHnd);
+        GCHandle handle = (GCHandle)ptr;
+        
+        handle.Free();
+    }
+
+    public static void mciShutdownSignal(int PluginHnd)  
+    {
+        AppPlugin obj = null;
+
+        IntPtr ptr = new IntPtr(PluginHnd);
+        GCHandle handle1 = (GCHandle)ptr;
+        
+
+        
+        obj = (AppPlugin)handle1.Target;
+        // A handle whose target is null is skipped here, but the other entry points dereference
+        // the target without this check.
+        if (obj != null )
+        {
+            obj.ShutdownSignal();
+        }
+
+    }
+
+    public static unsafe int ChangeBrowsePosition(int PluginHnd, int dwBrowseDirection, char* pszBranchPos)
+    {
+        AppBrowser obj = null;
+        int ret;
+        int dir;
+
+        IntPtr ptr = new IntPtr(PluginHnd);
+        GCHandle handle1 = (GCHandle)ptr;
+        
+
+        
+        obj = (AppBrowser)handle1.Target;
+        dir = (int)dwBrowseDirection;
+        // The branch text is copied from a null-terminated native wide string before the browser
+        // sees it.
+        ret = obj.ChangeBrowsePosition((BrowseDirection)dir, new string(pszBranchPos));
+        return ret;
+
+    }
+    public static unsafe int GetItemID(int PluginHnd, char* szNode, char** pszItemID)
+    {
+        int hr;
+        AppBrowser obj = null;
+
+        int ret;
+
+        String ItemId = null;
+        
+        IntPtr ptr;
+        IntPtr ptr2;
+
+        ptr2 = new IntPtr(PluginHnd);
+        GCHandle handle1 = (GCHandle)ptr2;
+        
+        obj = (AppBrowser)handle1.Target;
+
+        hr = obj.GetItemID( new string(szNode), ref ItemId);
+        // The out pointer is written only on success, so on failure the caller's pointer is left
+        // untouched.
+        if (hr == 0)// S_OK
+        {
+            // The string is copied into unmanaged memory from Marshal.AllocHGlobal, so the native
+            // caller owns it and must free it with the matching allocator.
+            ptr = Marshal.StringToHGlobalAuto(ItemId);
+            *pszItemID = (char*)(int)ptr;
+        }
+        ret = hr;
+
+        return ret;
+    }
+    public static unsafe int GetBranchPosition(int PluginHnd, char** pszBranchPos)
+    {
+        int hr;
+        AppBrowser obj = null;
+
+        int ret;
+
+        String BranchPos = null;
+        
+        IntPtr ptr;
+        IntPtr ptr2;
+
+        ptr2 = new IntPtr(PluginHnd);
+        GCHandle handle1 = (GCHandle)ptr2;
+        
+        obj = (AppBrowser)handle1.Target;
+
+        hr = obj.GetBranchPosition(ref BranchPos);
+        if (hr == 0)// S_OK
+        {
+            ptr = Marshal.StringToHGlobalAuto(BranchPos);
+            *pszBranchPos = (char*)(int)ptr;
+        }
+        ret = hr;
+
+        return ret;
+    }
+
+    public static int mciCancelAsyncRead(int PluginHnd, uint dwCancelID)
+    {
+        AppPlugin plugin = null;
+
+        int ret;
+
+        IntPtr ptr = new IntPtr(PluginHnd);
+        GCHandle handle = (GCHandle)ptr;
+        
+        plugin = (AppPlugin)handle.Target;
+        // The unsigned cancel ID is cast to int, so values above int.MaxValue become negative.
+        ret = plugin.CancelAsyncRead((int)dwCancelID);
+
+        return ret;
+    }
+    
+}
+
+internal partial class AppCallback
+{
+    private unsafe AOSServer* m_ownerServer;
+    private unsafe IAOSCP* m_owner;
+
+    private AppPlugin m_Plugin;
+
+    /// <summary>
+    /// Every delegate is built here and handed to the plugin at once, so the plugin fires callbacks
+    /// into this object from then on.
+    /// </summary>
+    public unsafe AppCallback(AppPlugin plg, AOSServer* ownerServer, IAOSCP* owner)
+    {
+        OnReadAttributeComplete op = null;
+        OnReadModifiedComplete op1 = null;
+        OnReadComplete onReadComplete = null;
+        OnDataChange onDataChange = null;
+        OnCancelComplete onCancelComplete = null;
+        CoInitForThread initThread = null;
+
+        m_ownerServer =ownerServer;
+        m_owner=owner;
+        m_Plugin = plg;
+
+        onCancelComplete = new OnCancelComplete(mOnCancelComplete);
+        initThread = new CoInitForThread(mCoInitForThread);
+        onDataChange = new OnDataChange(mOnDataChange);
+        onReadComplete = new OnReadComplete(mOnReadComplete);
+        op1 = new OnReadModifiedComplete(mOnReadModifiedComplete);
+        op = new OnReadAttributeComplete(mOnReadAttributeComplete);
+        // The delegates are local; the plugin keeps them, or else native calls through them could
+        // reach collected objects.
+        plg.DefineCallbacks(onReadComplete, op1, op, onDataChange, onCancelComplete, initThread);
+    }
+
+    public void mCoInitForThread()
+    {
+        Module1.InitCOMForThread();
+    }
+}
