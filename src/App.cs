@@ -36,7 +36,7 @@ public class AppWrapper
         handle.Free();
     }
 
-    public static unsafe int Advise(int PluginHnd, AOSServer* ownerServer, IAOSCP* owner)
+    public static unsafe int Advise(int PluginHnd, PELBEDORServer* ownerServer, IAOSCP* owner)
     {
         AppCallback obj = null;
         AppPlugin plugin = null;
@@ -117,6 +117,39 @@ public class AppWrapper
 
     }
 
+    public static unsafe int CreateBrowser(int BrowserHnd, uint dwCount, uint* pdwAttrID, int* pOperator,
+        tagVARIANT* vFilter, int** ppErrors)
+    {
+        AppBrowser obj = null;
+        int ret;
+        int[] errors = null;
+        uint[] attrIds = new uint[dwCount];
+        int[] operators = new int[dwCount];
+        object[] filters = new object[dwCount];
+
+        IntPtr ptr = new IntPtr(BrowserHnd);
+        GCHandle handle1 = (GCHandle)ptr;
+
+        obj = (AppBrowser)handle1.Target;
+        for (int i = 0; i < dwCount; i++)
+        {
+            attrIds[i] = pdwAttrID[i];
+            operators[i] = pOperator[i];
+            filters[i] = Marshal.GetObjectForNativeVariant((IntPtr)(vFilter + i));
+        }
+
+        ret = obj.CreateBrowser(attrIds, operators, filters, ref errors);
+        // With filters, the caller gets one result for each, in memory it frees with CoTaskMemFree.
+        if (dwCount > 0)
+        {
+            int* pErrors = (int*)Marshal.AllocCoTaskMem(sizeof(int) * (int)dwCount);
+            Marshal.Copy(errors, 0, (IntPtr)pErrors, (int)dwCount);
+            *ppErrors = pErrors;
+        }
+
+        return ret;
+    }
+
     public static unsafe int ChangeBrowsePosition(int PluginHnd, int dwBrowseDirection, char* pszBranchPos)
     {
         AppBrowser obj = null;
@@ -160,8 +193,8 @@ public class AppWrapper
         {
             // The string is copied into unmanaged memory from Marshal.AllocHGlobal, so the native
             // caller owns it and must free it with the matching allocator.
-            ptr = Marshal.StringToHGlobalAuto(ItemId);
-            *pszItemID = (char*)(int)ptr;
+            ptr = Marshal.StringToHGlobalUni(ItemId);
+            *pszItemID = (char*)ptr;
         }
         ret = hr;
 
@@ -187,8 +220,8 @@ public class AppWrapper
         hr = obj.GetBranchPosition(ref BranchPos);
         if (hr == 0)// S_OK
         {
-            ptr = Marshal.StringToHGlobalAuto(BranchPos);
-            *pszBranchPos = (char*)(int)ptr;
+            ptr = Marshal.StringToHGlobalUni(BranchPos);
+            *pszBranchPos = (char*)ptr;
         }
         ret = hr;
 
@@ -215,7 +248,7 @@ public class AppWrapper
 
 internal partial class AppCallback
 {
-    private unsafe AOSServer* m_ownerServer;
+    private unsafe PELBEDORServer* m_ownerServer;
     private unsafe IAOSCP* m_owner;
 
     private AppPlugin m_Plugin;
@@ -224,7 +257,7 @@ internal partial class AppCallback
     /// Every delegate is built here and handed to the plugin at once, so the plugin fires callbacks
     /// into this object from then on.
     /// </summary>
-    public unsafe AppCallback(AppPlugin plg, AOSServer* ownerServer, IAOSCP* owner)
+    public unsafe AppCallback(AppPlugin plg, PELBEDORServer* ownerServer, IAOSCP* owner)
     {
         OnReadAttributeComplete op = null;
         OnReadModifiedComplete op1 = null;
@@ -251,5 +284,65 @@ internal partial class AppCallback
     public void mCoInitForThread()
     {
         Module1.InitCOMForThread();
+    }
+
+    // Each callback goes on to the client's IOPCHDA_DataCallback, when one is advised, through the
+    // slot of its table.
+    private unsafe void** SinkTable()
+    {
+        return m_owner->m_pSink == null ? null : *(void***)m_owner->m_pSink;
+    }
+
+    public unsafe void mOnDataChange(uint dwTransactionID, int hrStatus, uint dwNumItems, IntPtr pItemValues,
+        IntPtr phrErrors)
+    {
+        void** vtbl = SinkTable();
+        if (vtbl != null)
+        {
+            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[3])(
+                m_owner->m_pSink, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
+        }
+    }
+
+    public unsafe void mOnReadComplete(uint dwTransactionID, int hrStatus, uint dwNumItems, IntPtr pItemValues,
+        IntPtr phrErrors)
+    {
+        void** vtbl = SinkTable();
+        if (vtbl != null)
+        {
+            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[4])(
+                m_owner->m_pSink, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
+        }
+    }
+
+    public unsafe void mOnReadModifiedComplete(uint dwTransactionID, int hrStatus, uint dwNumItems,
+        IntPtr pItemValues, IntPtr phrErrors)
+    {
+        void** vtbl = SinkTable();
+        if (vtbl != null)
+        {
+            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[5])(
+                m_owner->m_pSink, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
+        }
+    }
+
+    public unsafe void mOnReadAttributeComplete(uint dwTransactionID, int hrStatus, uint hClient, uint dwNumItems,
+        IntPtr pAttributeValues, IntPtr phrErrors)
+    {
+        void** vtbl = SinkTable();
+        if (vtbl != null)
+        {
+            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, uint, IntPtr, IntPtr, int>)vtbl[6])(
+                m_owner->m_pSink, dwTransactionID, hrStatus, hClient, dwNumItems, pAttributeValues, phrErrors);
+        }
+    }
+
+    public unsafe void mOnCancelComplete(int dwCancelID)
+    {
+        void** vtbl = SinkTable();
+        if (vtbl != null)
+        {
+            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int>)vtbl[11])(m_owner->m_pSink, (uint)dwCancelID);
+        }
     }
 }
