@@ -22,9 +22,7 @@ internal static class Progress
 {
     internal enum State
     {
-        NOT_STARTED,
-        STARTED,
-        COMPLETED
+        NOT_STARTED
     }
 }
 
@@ -34,9 +32,7 @@ internal class ThisModule
 
 internal enum __enative_startup_state
 {
-    __uninitialized,
-    __initializing,
-    __initialized
+    __uninitialized
 }
 
 internal class ModuleLoadException : Exception
