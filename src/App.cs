@@ -293,37 +293,34 @@ internal partial class AppCallback
         return m_owner->m_pSink == null ? null : *(void***)m_owner->m_pSink;
     }
 
-    public unsafe void mOnDataChange(uint dwTransactionID, int hrStatus, uint dwNumItems, IntPtr pItemValues,
+    // OnDataChange, OnReadComplete and OnReadModifiedComplete take the same arguments.
+    private unsafe void ForwardValues(int slot, uint dwTransactionID, int hrStatus, uint dwNumItems, IntPtr pItemValues,
         IntPtr phrErrors)
     {
         void** vtbl = SinkTable();
         if (vtbl != null)
         {
-            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[3])(
+            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[slot])(
                 m_owner->m_pSink, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
         }
+    }
+
+    public unsafe void mOnDataChange(uint dwTransactionID, int hrStatus, uint dwNumItems, IntPtr pItemValues,
+        IntPtr phrErrors)
+    {
+        ForwardValues(3, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
     }
 
     public unsafe void mOnReadComplete(uint dwTransactionID, int hrStatus, uint dwNumItems, IntPtr pItemValues,
         IntPtr phrErrors)
     {
-        void** vtbl = SinkTable();
-        if (vtbl != null)
-        {
-            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[4])(
-                m_owner->m_pSink, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
-        }
+        ForwardValues(4, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
     }
 
     public unsafe void mOnReadModifiedComplete(uint dwTransactionID, int hrStatus, uint dwNumItems,
         IntPtr pItemValues, IntPtr phrErrors)
     {
-        void** vtbl = SinkTable();
-        if (vtbl != null)
-        {
-            _ = ((delegate* unmanaged[Stdcall]<IUnknown*, uint, int, uint, IntPtr, IntPtr, int>)vtbl[5])(
-                m_owner->m_pSink, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
-        }
+        ForwardValues(5, dwTransactionID, hrStatus, dwNumItems, pItemValues, phrErrors);
     }
 
     public unsafe void mOnReadAttributeComplete(uint dwTransactionID, int hrStatus, uint hClient, uint dwNumItems,
