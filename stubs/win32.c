@@ -2,6 +2,7 @@
  * C runtime's own entries), built into libwin32.so, to which OPCHDAServer.exe.config maps those
  * libraries. The rest of the C runtime (memcmp, malloc, ...) comes from libc, which this links. */
 #define _GNU_SOURCE
+#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -22,12 +23,39 @@ typedef int32_t HRESULT;
 #define WM_QUIT 18
 
 /* new hands out memory below 2 GB, as the 32-bit process had, since the server keeps some
- * pointers in 32-bit fields. The block's size is kept in front of it for delete. */
+ * pointers in 32-bit fields. It maps pages at a low address that no mapping holds yet
+ * (MAP_FIXED_NOREPLACE, on x86-64 and arm64 alike), moving on a page where a range is taken. The
+ * search starts after the last block handed out, or at a lower block freed since, so the range of
+ * a freed block is handed out again; past 2 GB it starts once more from the bottom. The block's
+ * size is kept in front of it for delete. */
+#define LOW_START ((uintptr_t)0x10000000)
+#define LOW_END ((uintptr_t)0x80000000)
+
+static uintptr_t lowSearch = LOW_START;
+static pthread_mutex_t lowLock = PTHREAD_MUTEX_INITIALIZER;
+
 void *new(unsigned size)
 {
-    size_t total = size + 16;
-    char *p = mmap(NULL, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
-    if (p == MAP_FAILED)
+    size_t page = (size_t)sysconf(_SC_PAGESIZE), total = ((size_t)size + 16 + page - 1) / page * page;
+    uintptr_t at, tried;
+    char *p = NULL;
+    pthread_mutex_lock(&lowLock);
+    at = lowSearch;
+    for (tried = 0; p == NULL && tried < LOW_END - LOW_START; tried += page, at += page) {
+        if (at + total > LOW_END)
+            at = LOW_START;
+        char *m = mmap((void *)at, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_FIXED_NOREPLACE, -1, 0);
+        if (m == (char *)at)
+            p = m;
+        else if (m != MAP_FAILED)
+            munmap(m, total); /* a kernel without MAP_FIXED_NOREPLACE mapped it elsewhere: taken */
+        else if (errno != EEXIST)
+            break;
+    }
+    if (p != NULL)
+        lowSearch = (uintptr_t)p + total;
+    pthread_mutex_unlock(&lowLock);
+    if (p == NULL)
         return NULL;
     *(size_t *)p = total;
     return p + 16;
@@ -35,8 +63,13 @@ void *new(unsigned size)
 
 void delete(void *p)
 {
-    if (p != NULL)
+    if (p != NULL) {
+        pthread_mutex_lock(&lowLock);
         munmap((char *)p - 16, *(size_t *)((char *)p - 16));
+        if ((uintptr_t)p - 16 < lowSearch)
+            lowSearch = (uintptr_t)p - 16;
+        pthread_mutex_unlock(&lowLock);
+    }
 }
 
 size_t wcslen(const WCHAR *s)

@@ -290,7 +290,7 @@ public unsafe class ServerTests
     [Fact]
     public void TextAndGuidHelpers()
     {
-        fixed (char* text = "\u00e9t\u00e9", empty = "", ascii = "abc")
+        fixed (char* text = "\u00e9t\u00e9", empty = "", ascii = "abc", even = "abcd")
         {
             sbyte* utf8 = Module1.WSTRtoSTR((sbyte*)text);
             Assert.Equal(new byte[] { 0xC3, 0xA9, (byte)'t', 0xC3, 0xA9, 0 }, Bytes(utf8, 6));
@@ -302,6 +302,9 @@ public unsafe class ServerTests
             Assert.Equal(0, Module1.UcToAnsi(ascii, ansi, 0));
             Assert.Equal("abc", new string(ansi));
             Assert.Equal(E_FAIL, Module1.UcToAnsi(ascii, ansi, 2));
+            Assert.Equal(0, Module1.UcToAnsi(even, ansi, 0));
+            Assert.Equal("abcd", new string(ansi));
+            Assert.Equal(E_FAIL, Module1.UcToAnsi(even, ansi, 4));
         }
 
         Guid one = Guid.NewGuid(), same = one, other = Guid.NewGuid();
