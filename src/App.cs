@@ -52,14 +52,14 @@ public class AppWrapper
         obj = new AppCallback(plugin, ownerServer, owner);
 
         // The callback object gets its own handle so its delegates stay reachable while the plugin
-        // calls them; Unadvise never frees this handle.
+        // calls them; Unadvise frees this handle.
         ptr = (IntPtr)GCHandle.Alloc(obj);
         handle = (int)ptr;
 
         return handle;
     }
 
-    public static int Unadvise(int PluginHnd)
+    public static int Unadvise(int PluginHnd, int CallbackHnd)
     {
         AppPlugin obj = null;
 
@@ -70,9 +70,10 @@ public class AppWrapper
         
         obj = (AppPlugin)handle1.Target;
         obj.UndefineCallbacks();
+        ((GCHandle)new IntPtr(CallbackHnd)).Free();
 
-        // Unadvise always reports 0 whatever happens, and it does not release the callback handle
-        // made by Advise.
+        // Unadvise always reports 0 whatever happens, and it releases the callback handle made by
+        // Advise.
         handle = 0;
 
         return handle;

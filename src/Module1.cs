@@ -753,9 +753,10 @@ internal unsafe partial class Module1
 
     internal static uint ServerRelease(PELBEDORServer* c)
     {
-        // The loop ends only once the field at offset 116 reads zero. Each DeleteBrowser pass must
-        // therefore clear that field or replace it with the next browser.
-        while (*(int*)((nint)c + 116) != 0)
+        // Only the last release, which takes the count at offset 40 from 1 to 0, deletes the
+        // browsers. The loop ends only once the field at offset 116 reads zero. Each DeleteBrowser
+        // pass must therefore clear that field or replace it with the next browser.
+        while (*(int*)((nint)c + 40) == 1 && *(int*)((nint)c + 116) != 0)
         {
             IAOSBrowser* browser = (IAOSBrowser*)(*(int*)((nint)c + 116));
             if (browser != null)
@@ -812,7 +813,7 @@ internal unsafe partial class Module1
     internal static int ServerAdvise(PELBEDORServer* c, IAOSCP* cpc)
     {
         // The value returned by AppWrapper.Advise is stored at offset 60 and also returned.
-        // Unadvise passes only the handle at offset 56, not this cookie.
+        // Unadvise passes the handle at offset 56 and this cookie, whose handle it frees.
         int cookie = AppWrapper.Advise(*(int*)((nint)c + 56), c, cpc);
         *(int*)((nint)c + 60) = cookie;
         return cookie;
@@ -820,7 +821,7 @@ internal unsafe partial class Module1
 
     internal static int ServerUnadvise(PELBEDORServer* c)
     {
-        return AppWrapper.Unadvise(*(int*)((nint)c + 56));
+        return AppWrapper.Unadvise(*(int*)((nint)c + 56), *(int*)((nint)c + 60));
     }
 
     internal static int ValidateTimes(PELBEDORServer* c, tagOPCHDA_TIME* htStartTime, tagOPCHDA_TIME* htEndTime,

@@ -30,10 +30,11 @@ public unsafe class ServerTests
     public void LastReleaseDeletesTheServerItsBrowsersAndThePlugin()
     {
         ServerHost host = new ServerHost();
+        IAOSBrowser* first = NewBrowser(host);
         Assert.Equal(2u, Module1.ServerAddRef(host.Server));
         Assert.Equal(1u, Module1.ServerRelease(host.Server));
         Assert.Equal(1, Module1.ni);
-        IAOSBrowser* first = NewBrowser(host);
+        Assert.Equal((int)(nint)first, host.Server->BrowserList);
         IAOSBrowser* second = NewBrowser(host);
         Assert.Equal(0u, Module1.BrowserRelease(first));
         Assert.Equal((int)(nint)second, host.Server->BrowserList);
