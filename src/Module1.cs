@@ -643,7 +643,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void* DeleteConnectionPointContainer(IAOSCPC* c, uint i)
     {
-        zj(c);
+        DestructConnectionPointContainer(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -654,7 +654,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteSyncRead(IAOSSRead* c, uint i)
     {
-        abg(c);
+        DestructSyncRead(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -665,7 +665,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteAsyncRead(IAOSARead* c, uint i)
     {
-        xl(c);
+        DestructAsyncRead(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -676,7 +676,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteSyncUpdate(IAOSSUpdate* c, uint i)
     {
-        abr(c);
+        DestructSyncUpdate(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -687,7 +687,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteAsyncUpdate(IAOSAUpdate* c, uint i)
     {
-        xz(c);
+        DestructAsyncUpdate(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -698,7 +698,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteSyncAnnotations(IAOSSAnnotations* c, uint i)
     {
-        aax(c);
+        DestructSyncAnnotations(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -709,7 +709,7 @@ internal unsafe partial class Module1
 
     internal static void* DeletePlayback(IAOSPlayback* c, uint i)
     {
-        aao(c);
+        DestructPlayback(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -720,7 +720,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteCommon(IAOSCOMN* c, uint i)
     {
-        ym(c);
+        DestructCommon(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -731,7 +731,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteServerInterface(IAOSServer* c, uint i)
     {
-        aco(c);
+        DestructServerInterface(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -782,7 +782,7 @@ internal unsafe partial class Module1
         }
         else
         {
-            ni = (int)count;
+            lastReleaseCount = (int)count;
         }
 
         return count;
@@ -790,7 +790,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteBrowser(IAOSBrowser* c, uint i)
     {
-        acd(c);
+        DestructBrowser(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -801,7 +801,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteServer(PELBEDORServer* c, uint i)
     {
-        wc(c);
+        DestructServer(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -832,8 +832,8 @@ internal unsafe partial class Module1
             return -2147024809;
         }
 
-        // Either time returning 0 from ww rejects the call.
-        if (ww(c, htStartTime) == 0 || ww(c, htEndTime) == 0)
+        // Either time returning 0 from ResolveTime rejects the call.
+        if (ResolveTime(c, htStartTime) == 0 || ResolveTime(c, htEndTime) == 0)
         {
             return -2147024809;
         }
@@ -853,7 +853,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static int ValidateTimes(PELBEDORServer* c, tagOPCHDA_TIME* htStartTime, _FILETIME* ftResampleInterval)
     {
-        if (htStartTime == null || ww(c, htStartTime) == 0)
+        if (htStartTime == null || ResolveTime(c, htStartTime) == 0)
         {
             return -2147024809;
         }
@@ -923,7 +923,7 @@ internal unsafe partial class Module1
     internal static int CommonGetErrorString(IAOSCOMN* c, int dwError, char** ppString)
     {
         PELBEDORServer* s = ((AOSCOMN*)c)->m_pOPCHDAServer;
-        *ppString = WSTRClone(pg, pIMalloc);
+        *ppString = WSTRClone(pErrorString, pIMalloc);
         return 0;
     }
 
@@ -960,7 +960,7 @@ internal unsafe partial class Module1
         {
             // The fields at offsets 28 and 12 are read here, before DeleteConnectionPoint frees c.
             // This call cannot move after the delete.
-            zp(*(int*)((nint)c + 28), (_GUID*)((nint)c + 12));
+            ConnectionPointClosed(*(int*)((nint)c + 28), (_GUID*)((nint)c + 12));
             if (c != null)
             {
                 _ = DeleteConnectionPoint(c, 1u);
@@ -972,7 +972,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteConnectionPoint(IAOSCP* c, uint i)
     {
-        yx(c);
+        DestructConnectionPoint(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -995,7 +995,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteEnumConnectionPoints(IAOSEnumConnectionPoints* c, uint i)
     {
-        zs(c);
+        DestructEnumConnectionPoints(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -1036,7 +1036,7 @@ internal unsafe partial class Module1
 
     internal static void* DeleteEnumString(IAOSEnumString* c, uint i)
     {
-        aad(c);
+        DestructEnumString(c);
         if ((i & 1u) != 0)
         {
             delete(c);
@@ -1473,14 +1473,15 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsNativeStartup()
     {
-        return (ado() && !uw || adp() && !uy && __native_startup_state == __enative_startup_state.__uninitialized)
+        return (HasPerProcessStartup() && !PerProcessStartupDone
+                || HasNativeStartup() && !NativeStartupDone && __native_startup_state == __enative_startup_state.__uninitialized)
             ? true : false;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ReadStartupFlag()
     {
-        return ux ? true : false;
+        return StartupFlag ? true : false;
     }
 
     internal static void ResetInitialized()
@@ -1526,7 +1527,7 @@ internal unsafe partial class Module1
     {
         SetGCHandleTarget(&pLanguageSupport->m_GCHandle,
            "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ads();
+        InitializeExitLists();
     }
 
     [DebuggerStepThrough]
@@ -1543,21 +1544,21 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The flags are cleared after _exit_callback. _cexit runs only while vh is set, and the
+    /// The flags are cleared after _exit_callback. _cexit runs only while CExitOwed is set, and the
     /// startup state is reset so native startup can run again.
     /// </summary>
     internal unsafe static int NativeExitCallback(void* cookie)
     {
         _exit_callback();
-        uw = false;
-        if (vh)
+        PerProcessStartupDone = false;
+        if (CExitOwed)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            vh = false;
+            CExitOwed = false;
         }
 
-        uy = false;
+        NativeStartupDone = false;
         return 0;
     }
 
@@ -1572,13 +1573,13 @@ internal unsafe partial class Module1
             return;
         }
 
-        // The app-exit callbacks run on every unload. aej runs only when this decrement brings uz
-        // to zero.
-        bool num = Interlocked.Decrement(ref uz) == 0;
+        // The app-exit callbacks run on every unload. RunNativeExit runs only when this decrement brings
+        // ModuleCount to zero.
+        bool num = Interlocked.Decrement(ref ModuleCount) == 0;
         RunAppExitCallback();
         if (num)
         {
-            aej();
+            RunNativeExit();
         }
     }
 
@@ -1591,11 +1592,11 @@ internal unsafe partial class Module1
             // This repeats the unload sequence for a failed load. Any exception from it is
             // rethrown as a nested load exception that keeps the original failure as the first
             // argument.
-            bool num = Interlocked.Decrement(ref uz) == 0;
+            bool num = Interlocked.Decrement(ref ModuleCount) == 0;
             RunAppExitCallback();
             if (num)
             {
-                aej();
+                RunNativeExit();
             }
         }
         catch (Exception innerException2)
@@ -1627,14 +1628,14 @@ internal unsafe partial class Module1
             finally
             {
                 // The increment and the flag run inside a finally block, so nothing can interrupt
-                // the pair. The flag is true exactly when uz has been raised, and the catch blocks
+                // the pair. The flag is true exactly when ModuleCount has been raised, and the catch blocks
                 // call Cleanup only then, so the counter is never decremented without a matching
                 // increment.
-                Interlocked.Increment(ref uz);
+                Interlocked.Increment(ref ModuleCount);
                 flag = true;
             }
 
-            aeg(pLanguageSupport);
+            InitializeModule(pLanguageSupport);
         }
         catch (Exception ex3)
         {
@@ -1704,21 +1705,21 @@ internal unsafe partial class Module1
 
     internal static void RegisterAppDomainExit()
     {
-        _atexit_m_appdomain(&aez);
+        _atexit_m_appdomain(&ResetModuleState);
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool EnsureInitialized()
     {
-        // Initialization is attempted only when aev reports false, and the return value reflects
+        // Initialization is attempted only when IsStartupFlagSet reports false, and the return value reflects
         // the state after that attempt.
-        if (!aev())
+        if (!IsStartupFlagSet())
         {
-            aeu();
+            SetStartupFlag();
         }
 
-        return aev();
+        return IsStartupFlagSet();
     }
 
     [DebuggerStepThrough]
@@ -1732,9 +1733,9 @@ internal unsafe partial class Module1
             // 32-bit process. The pointer is stored encoded, and begin equal to end means the list
             // is empty.
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            vo = (delegate *<void>*)_encode_pointer(intPtr.ToPointer());
-            vp = vo;
-            vn = 32u;
+            __onexitbegin_m = (delegate *<void>*)_encode_pointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
 
@@ -1762,7 +1763,7 @@ internal unsafe partial class Module1
     internal static void InitGCHandleRef(_GCHandleRef* pGCHandleRef, object value)
     {
         *(int*)pGCHandleRef = 0;
-        afh(pGCHandleRef, value);
+        AllocGCHandleRef(pGCHandleRef, value);
     }
 
     [DebuggerStepThrough]

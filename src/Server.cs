@@ -12,10 +12,11 @@ internal unsafe partial class Module1
     internal static uint objectCount;
     internal static uint lockCount;
     // The last reference count that ServerRelease reported.
-    internal static int ni;
+    internal static int lastReleaseCount;
     internal static IMalloc* pIMalloc;
     // The one error text that GetErrorString hands out.
-    internal static char* pg = (char*)Marshal.StringToHGlobalUni("The OPC HDA server could not complete the call.");
+    internal static char* pErrorString =
+        (char*)Marshal.StringToHGlobalUni("The OPC HDA server could not complete the call.");
     internal static Guid CLSID_OPCHDAServer = new Guid("6E0B3C52-58A4-4E3F-9C2D-7A1B5E8F0D41");
     internal static Guid IID_IOPCHDA_DataCallback = new Guid("1F1217B9-DEE0-11D2-A5E5-000086339399");
 
@@ -126,7 +127,7 @@ internal unsafe partial class Module1
         return p;
     }
 
-    internal static void wc(PELBEDORServer* c)
+    internal static void DestructServer(PELBEDORServer* c)
     {
         AppWrapper.mciShutdownSignal(c->PluginHandle);
         _ = ConnectionPointRelease(c->m_pConnectionPoint);
@@ -143,47 +144,47 @@ internal unsafe partial class Module1
         AppWrapper.ReleasePlugin(c->PluginHandle);
     }
 
-    internal static void zj(IAOSCPC* c)
+    internal static void DestructConnectionPointContainer(IAOSCPC* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void abg(IAOSSRead* c)
+    internal static void DestructSyncRead(IAOSSRead* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void xl(IAOSARead* c)
+    internal static void DestructAsyncRead(IAOSARead* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void abr(IAOSSUpdate* c)
+    internal static void DestructSyncUpdate(IAOSSUpdate* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void xz(IAOSAUpdate* c)
+    internal static void DestructAsyncUpdate(IAOSAUpdate* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void aax(IAOSSAnnotations* c)
+    internal static void DestructSyncAnnotations(IAOSSAnnotations* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void aao(IAOSPlayback* c)
+    internal static void DestructPlayback(IAOSPlayback* c)
     {
         c->m_pOPCHDAServer = null;
     }
 
-    internal static void ym(IAOSCOMN* c)
+    internal static void DestructCommon(IAOSCOMN* c)
     {
         ((AOSCOMN*)c)->m_pOPCHDAServer = null;
     }
 
-    internal static void aco(IAOSServer* c)
+    internal static void DestructServerInterface(IAOSServer* c)
     {
         c->m_pOPCHDAServer = null;
     }
@@ -215,7 +216,7 @@ internal unsafe partial class Module1
         return hr;
     }
 
-    internal static void acd(IAOSBrowser* c)
+    internal static void DestructBrowser(IAOSBrowser* c)
     {
         PELBEDORBrowser* b = (PELBEDORBrowser*)c;
         int* link = &b->m_pServer->BrowserList;
@@ -263,7 +264,7 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    internal static void yx(IAOSCP* c)
+    internal static void DestructConnectionPoint(IAOSCP* c)
     {
         c->m_pSink = null;
     }
@@ -272,7 +273,7 @@ internal unsafe partial class Module1
     /// The connection point is going away: a data callback still advised to its owner is
     /// unadvised, so the plug-in stops calling into the freed point.
     /// </summary>
-    internal static void zp(int owner, _GUID* iid)
+    internal static void ConnectionPointClosed(int owner, _GUID* iid)
     {
         PELBEDORServer* s = (PELBEDORServer*)(nint)owner;
         fixed (Guid* dataCallback = &IID_IOPCHDA_DataCallback)
@@ -284,7 +285,7 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void zs(IAOSEnumConnectionPoints* c)
+    internal static void DestructEnumConnectionPoints(IAOSEnumConnectionPoints* c)
     {
         delete((void*)(nint)c->m_List);
         c->m_List = 0;
@@ -292,7 +293,7 @@ internal unsafe partial class Module1
         c->m_Position = 0;
     }
 
-    internal static void aad(IAOSEnumString* c)
+    internal static void DestructEnumString(IAOSEnumString* c)
     {
         delete((void*)(nint)c->m_List);
         c->m_List = 0;
@@ -310,7 +311,7 @@ internal unsafe partial class Module1
     /// (NOW, or the start of the current SECOND, MINUTE, HOUR, DAY, WEEK, MONTH or YEAR, in UTC)
     /// followed by offsets such as -1H or +30M. The result is 1 when the time is usable, else 0.
     /// </summary>
-    internal static int ww(PELBEDORServer* c, tagOPCHDA_TIME* time)
+    internal static int ResolveTime(PELBEDORServer* c, tagOPCHDA_TIME* time)
     {
         if (time->bString == 0)
         {

@@ -48,21 +48,21 @@ internal class ModuleLoadException : Exception
 
 internal unsafe partial class Module1
 {
-    // Native start-up done (uw, uy), the start-up flag (ux), _cexit owed at exit (vh), the number of
-    // initialized modules (uz) and the process exit list (vo to vp, vn entries).
-    internal static bool uw;
-    internal static bool ux;
-    internal static bool uy;
-    internal static bool vh;
-    internal static int uz;
-    internal static uint vn;
-    internal static void* vo;
-    internal static void* vp;
+    // The start-up flags, the number of initialized modules and the process exit list (its encoded bounds and
+    // size).
+    internal static bool PerProcessStartupDone;
+    internal static bool StartupFlag;
+    internal static bool NativeStartupDone;
+    internal static bool CExitOwed;
+    internal static int ModuleCount;
+    internal static uint __exit_list_size;
+    internal static void* __onexitbegin_m;
+    internal static void* __onexitend_m;
     internal static uint __native_dllmain_reason = uint.MaxValue;
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
 
-    internal static void aeg(LanguageSupport* pLanguageSupport)
+    internal static void InitializeModule(LanguageSupport* pLanguageSupport)
     {
         InitializeDefaultAppDomain(pLanguageSupport);
         InitializeUninitializer(pLanguageSupport);
@@ -74,24 +74,24 @@ internal unsafe partial class Module1
         Initialized = 1;
     }
 
-    internal static void ads()
+    internal static void InitializeExitLists()
     {
         _initatexit_m();
         _initatexit_app_domain();
         RegisterAppDomainExit();
     }
 
-    internal static bool aev()
+    internal static bool IsStartupFlagSet()
     {
-        return ux;
+        return StartupFlag;
     }
 
-    internal static void aeu()
+    internal static void SetStartupFlag()
     {
-        ux = true;
+        StartupFlag = true;
     }
 
-    internal static void afh(_GCHandleRef* pGCHandleRef, object value)
+    internal static void AllocGCHandleRef(_GCHandleRef* pGCHandleRef, object value)
     {
         *(int*)pGCHandleRef = (int)(IntPtr)GCHandle.Alloc(value);
     }
@@ -114,7 +114,7 @@ internal unsafe partial class Module1
 
     internal static void _exit_callback()
     {
-        RunExitList(ref vo, ref vp);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     // Calls the encoded functions of a list, newest first, then frees it.
@@ -137,7 +137,7 @@ internal unsafe partial class Module1
         Marshal.FreeHGlobal((IntPtr)begin);
     }
 
-    internal static void aez()
+    internal static void ResetModuleState()
     {
         ResetInitialized();
         ResetUninitialized();
@@ -148,18 +148,18 @@ internal unsafe partial class Module1
         ResetInitializedVtables();
     }
 
-    internal static void aej()
+    internal static void RunNativeExit()
     {
         NativeExitCallback(null);
     }
 
     // This image has no native start-up of its own.
-    internal static bool ado()
+    internal static bool HasPerProcessStartup()
     {
         return false;
     }
 
-    internal static bool adp()
+    internal static bool HasNativeStartup()
     {
         return false;
     }

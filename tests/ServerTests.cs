@@ -33,7 +33,7 @@ public unsafe class ServerTests
         IAOSBrowser* first = NewBrowser(host);
         Assert.Equal(2u, Module1.ServerAddRef(host.Server));
         Assert.Equal(1u, Module1.ServerRelease(host.Server));
-        Assert.Equal(1, Module1.ni);
+        Assert.Equal(1, Module1.lastReleaseCount);
         Assert.Equal((int)(nint)first, host.Server->BrowserList);
         IAOSBrowser* second = NewBrowser(host);
         Assert.Equal(0u, Module1.BrowserRelease(first));
@@ -84,8 +84,8 @@ public unsafe class ServerTests
             Assert.Equal(0, Module1.CommonQueryAvailableLocaleIDs(common, &count, &lcids));
             Assert.True(count == 0 && lcids == null);
             Assert.Equal(0, Module1.CommonGetErrorString(common, E_FAIL, &text));
-            Assert.True(text != Module1.pg);
-            Assert.Equal(new string(Module1.pg), new string(text));
+            Assert.True(text != Module1.pErrorString);
+            Assert.Equal(new string(Module1.pErrorString), new string(text));
             Module1.CoTaskMemFree(text);
             fixed (char* name = "trend viewer")
             {
@@ -281,7 +281,7 @@ public unsafe class ServerTests
         Assert.Equal(0, Module1.EnumConnectionPointsReset(points));
         Assert.Equal(0, points->m_Position);
 
-        Module1.aad(strings);
+        Module1.DestructEnumString(strings);
         Assert.True(strings->m_List == 0 && strings->m_Count == 0);
         Assert.Equal(1, Module1.EnumStringSkip(strings, 0));
         Module1.DeleteEnumString(strings, 1);
