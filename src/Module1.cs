@@ -466,10 +466,7 @@ internal unsafe partial class Module1
         // The reference count is the int at offset 8 of the data block. The value returned is read
         // after the increment.
         InterlockedIncrement((int*)((nint)c + 8));
-        uint i;
-        uint s = (uint)(*(int*)((nint)c + 8));
-        i = s;
-        return i;
+        return (uint)(*(int*)((nint)c + 8));
     }
 
     [SpecialName]
@@ -489,18 +486,12 @@ internal unsafe partial class Module1
     /// </summary>
     internal static int GetMessage(tagMSG* lpMsg, HWND__* hWnd, uint wMsgFilterMin, uint wMsgFilterMax)
     {
-        int i;
-        int c = GetMessageA(lpMsg, hWnd, wMsgFilterMin, wMsgFilterMax);
-        i = c;
-        return i;
+        return GetMessageA(lpMsg, hWnd, wMsgFilterMin, wMsgFilterMax);
     }
 
     internal static int DispatchMessage(tagMSG* lpMsg)
     {
-        int i;
-        int c = DispatchMessageA(lpMsg);
-        i = c;
-        return i;
+        return DispatchMessageA(lpMsg);
     }
 
     internal static void OPCHDAServerUnload()
@@ -531,11 +522,8 @@ internal unsafe partial class Module1
             s = 0;
         }
 
-        int i;
-        int c = s;
         mRegisterID = 0;
-        i = c;
-        return i;
+        return s;
     }
 
     /// <summary>
@@ -544,31 +532,12 @@ internal unsafe partial class Module1
     /// </summary>
     internal static int ServerCanUnloadNow()
     {
-        int i, s;
-        int c;
         if (objectCount == 0 && lockCount == 0)
         {
-            c = 1;
-        }
-        else
-        {
-            c = 0;
+            return 0;
         }
 
-        int t = c;
-        int @as;
-        if (t != 0)
-        {
-            @as = 0;
-        }
-        else
-        {
-            @as = 1;
-        }
-
-        s = @as;
-        i = s;
-        return i;
+        return 1;
     }
 
     internal static void InitCOMForThread()
@@ -596,7 +565,6 @@ internal unsafe partial class Module1
             c = cch;
         }
 
-        int s;
         if (0 != c)
         {
             int t = WideCharToMultiByte(0, 0, pszUc, -1, pszAnsi, c, null, null);
@@ -606,8 +574,7 @@ internal unsafe partial class Module1
             }
         }
 
-        s = i;
-        return s;
+        return i;
     }
 
     internal static int IsEqualGUID(_GUID* rguid1, _GUID* rguid2)
@@ -623,8 +590,7 @@ internal unsafe partial class Module1
             i = 0;
         }
 
-        int c = i;
-        return c;
+        return i;
     }
 
     internal static int GuidEquals(_GUID* guidOne, _GUID* guidOther)
@@ -1350,8 +1316,7 @@ internal unsafe partial class Module1
             delete(c);
         }
 
-        uint s = i;
-        return s;
+        return i;
     }
 
     internal static void ServerDestroyed()
@@ -1429,26 +1394,26 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasDllMainReason()
     {
-        return (__native_dllmain_reason != uint.MaxValue) ? true : false;
+        return __native_dllmain_reason != uint.MaxValue;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsProcessAttach()
     {
         // Reason 1 is DLL_PROCESS_ATTACH, and reason 0 is DLL_PROCESS_DETACH.
-        return __native_dllmain_reason == 1 ? true : false;
+        return __native_dllmain_reason == 1;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsProcessDetach()
     {
-        return __native_dllmain_reason == 0 ? true : false;
+        return __native_dllmain_reason == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasVcclritReason()
     {
-        return (__native_vcclrit_reason != uint.MaxValue) ? true : false;
+        return __native_vcclrit_reason != uint.MaxValue;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1461,7 +1426,7 @@ internal unsafe partial class Module1
             return true;
         }
 
-        return (__native_dllmain_reason != 1 && __native_dllmain_reason != 0) ? true : false;
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
     }
 
     internal static int KeepAliveCallback(void* cookie)
@@ -1473,15 +1438,14 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsNativeStartup()
     {
-        return (HasPerProcessStartup() && !PerProcessStartupDone
-                || HasNativeStartup() && !NativeStartupDone && __native_startup_state == __enative_startup_state.__uninitialized)
-            ? true : false;
+        return HasPerProcessStartup() && !PerProcessStartupDone
+            || HasNativeStartup() && !NativeStartupDone && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ReadStartupFlag()
     {
-        return StartupFlag ? true : false;
+        return StartupFlag;
     }
 
     internal static void ResetInitialized()
@@ -1575,9 +1539,9 @@ internal unsafe partial class Module1
 
         // The app-exit callbacks run on every unload. RunNativeExit runs only when this decrement brings
         // ModuleCount to zero.
-        bool num = Interlocked.Decrement(ref ModuleCount) == 0;
+        bool lastModule = Interlocked.Decrement(ref ModuleCount) == 0;
         RunAppExitCallback();
-        if (num)
+        if (lastModule)
         {
             RunNativeExit();
         }
@@ -1592,9 +1556,9 @@ internal unsafe partial class Module1
             // This repeats the unload sequence for a failed load. Any exception from it is
             // rethrown as a nested load exception that keeps the original failure as the first
             // argument.
-            bool num = Interlocked.Decrement(ref ModuleCount) == 0;
+            bool lastModule = Interlocked.Decrement(ref ModuleCount) == 0;
             RunAppExitCallback();
-            if (num)
+            if (lastModule)
             {
                 RunNativeExit();
             }
@@ -1725,15 +1689,14 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_m()
     {
-        bool num = true;
         int result = 0;
-        if (EnsureInitialized() == num)
+        if (EnsureInitialized())
         {
             // 128 bytes hold 32 entries of 4 bytes each, the size of a function pointer in a
             // 32-bit process. The pointer is stored encoded, and begin equal to end means the list
             // is empty.
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate *<void>*)_encode_pointer(intPtr.ToPointer());
+            __onexitbegin_m = _encode_pointer(intPtr.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32u;
             result = 1;
@@ -1747,11 +1710,10 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (EnsureInitialized() == flag)
+        if (EnsureInitialized())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate *<void>*)_encode_pointer(intPtr.ToPointer());
+            __onexitbegin_app_domain = _encode_pointer(intPtr.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
