@@ -63,8 +63,6 @@ public class AppWrapper
     {
         AppPlugin obj = null;
 
-        int handle;
-
         IntPtr ptr = new IntPtr(PluginHnd);
         GCHandle handle1 = (GCHandle)ptr;
         
@@ -74,9 +72,7 @@ public class AppWrapper
 
         // Unadvise always reports 0 whatever happens, and it releases the callback handle made by
         // Advise.
-        handle = 0;
-
-        return handle;
+        return 0;
     }
 
     public static int NewBrowser()
@@ -91,9 +87,9 @@ public class AppWrapper
         return handle;
     }
 
-    public static void ReleaseBrowser(int PluginHnd)
+    public static void ReleaseBrowser(int BrowserHnd)
     {
-        IntPtr ptr = new IntPtr(PluginHnd);
+        IntPtr ptr = new IntPtr(BrowserHnd);
         GCHandle handle = (GCHandle)ptr;
         
         handle.Free();
@@ -151,26 +147,24 @@ public class AppWrapper
         return ret;
     }
 
-    public static unsafe int ChangeBrowsePosition(int PluginHnd, int dwBrowseDirection, char* pszBranchPos)
+    public static unsafe int ChangeBrowsePosition(int BrowserHnd, int dwBrowseDirection, char* pszBranchPos)
     {
         AppBrowser obj = null;
         int ret;
-        int dir;
 
-        IntPtr ptr = new IntPtr(PluginHnd);
+        IntPtr ptr = new IntPtr(BrowserHnd);
         GCHandle handle1 = (GCHandle)ptr;
         
 
         
         obj = (AppBrowser)handle1.Target;
-        dir = (int)dwBrowseDirection;
         // The branch text is copied from a null-terminated native wide string before the browser
         // sees it.
-        ret = obj.ChangeBrowsePosition((BrowseDirection)dir, new string(pszBranchPos));
+        ret = obj.ChangeBrowsePosition((BrowseDirection)dwBrowseDirection, new string(pszBranchPos));
         return ret;
 
     }
-    public static unsafe int GetItemID(int PluginHnd, char* szNode, char** pszItemID)
+    public static unsafe int GetItemID(int BrowserHnd, char* szNode, char** pszItemID)
     {
         int hr;
         AppBrowser obj = null;
@@ -182,7 +176,7 @@ public class AppWrapper
         IntPtr ptr;
         IntPtr ptr2;
 
-        ptr2 = new IntPtr(PluginHnd);
+        ptr2 = new IntPtr(BrowserHnd);
         GCHandle handle1 = (GCHandle)ptr2;
         
         obj = (AppBrowser)handle1.Target;
@@ -201,7 +195,7 @@ public class AppWrapper
 
         return ret;
     }
-    public static unsafe int GetBranchPosition(int PluginHnd, char** pszBranchPos)
+    public static unsafe int GetBranchPosition(int BrowserHnd, char** pszBranchPos)
     {
         int hr;
         AppBrowser obj = null;
@@ -213,7 +207,7 @@ public class AppWrapper
         IntPtr ptr;
         IntPtr ptr2;
 
-        ptr2 = new IntPtr(PluginHnd);
+        ptr2 = new IntPtr(BrowserHnd);
         GCHandle handle1 = (GCHandle)ptr2;
         
         obj = (AppBrowser)handle1.Target;
@@ -260,8 +254,8 @@ internal partial class AppCallback
     /// </summary>
     public unsafe AppCallback(AppPlugin plg, PELBEDORServer* ownerServer, IAOSCP* owner)
     {
-        OnReadAttributeComplete op = null;
-        OnReadModifiedComplete op1 = null;
+        OnReadAttributeComplete onReadAttributeComplete = null;
+        OnReadModifiedComplete onReadModifiedComplete = null;
         OnReadComplete onReadComplete = null;
         OnDataChange onDataChange = null;
         OnCancelComplete onCancelComplete = null;
@@ -275,11 +269,12 @@ internal partial class AppCallback
         initThread = new CoInitForThread(mCoInitForThread);
         onDataChange = new OnDataChange(mOnDataChange);
         onReadComplete = new OnReadComplete(mOnReadComplete);
-        op1 = new OnReadModifiedComplete(mOnReadModifiedComplete);
-        op = new OnReadAttributeComplete(mOnReadAttributeComplete);
+        onReadModifiedComplete = new OnReadModifiedComplete(mOnReadModifiedComplete);
+        onReadAttributeComplete = new OnReadAttributeComplete(mOnReadAttributeComplete);
         // The delegates are local; the plugin keeps them, or else native calls through them could
         // reach collected objects.
-        plg.DefineCallbacks(onReadComplete, op1, op, onDataChange, onCancelComplete, initThread);
+        plg.DefineCallbacks(onReadComplete, onReadModifiedComplete, onReadAttributeComplete, onDataChange,
+            onCancelComplete, initThread);
     }
 
     public void mCoInitForThread()
