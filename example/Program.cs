@@ -1,13 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using HDAPlugin;
+using static HDAPlugin.BrowseDirection;
 
 // Does the part of COM and an OPC HDA client, which do not run here: starts the server, gets its
 // class object, creates a server and calls its method bodies the way COM dispatch would.
 internal static unsafe class Program
 {
-    private const int Up = 1, Down = 2, Direct = 3;
-
     [DllImport("libwin32.so")]
     private static extern int CoGetClassObject(Guid* clsid, uint context, void* info, Guid* iid, void** ppv);
 
@@ -106,12 +106,12 @@ internal static unsafe class Program
         return factory;
     }
 
-    private static void Move(IAOSBrowser* b, int direction, string branch)
+    private static void Move(IAOSBrowser* b, BrowseDirection direction, string branch)
     {
         fixed (char* text = branch)
         {
             Show("IOPCHDA_Browser::ChangeBrowsePosition(" + (direction == Up ? "UP" : direction == Down ? "DOWN" : "DIRECT")
-                + (branch == null ? "" : ", \"" + branch + "\"") + ")", Module1.BrowserChangeBrowsePosition(b, direction, text), null);
+                + (branch == null ? "" : ", \"" + branch + "\"") + ")", Module1.BrowserChangeBrowsePosition(b, (int)direction, text), null);
         }
     }
 

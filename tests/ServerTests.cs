@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Text;
 using HDAPlugin;
 using Xunit;
+using static HDAPlugin.BrowseDirection;
 
 public unsafe class ServerTests
 {
@@ -11,7 +11,6 @@ public unsafe class ServerTests
     private const int E_FAIL = -2147467259;
     private const int E_NOTIMPL = -2147467263;
     private const int E_INVALIDARG = -2147024809;
-    private const int Up = 1, Down = 2, Direct = 3;
 
     [Fact]
     public void MainRegistersTheClassObjectAndEndsWhenTheLastServerGoes()
@@ -364,11 +363,11 @@ public unsafe class ServerTests
         return (IAOSBrowser*)browser;
     }
 
-    private static int Move(IAOSBrowser* b, int direction, string branch)
+    private static int Move(IAOSBrowser* b, BrowseDirection direction, string branch)
     {
         fixed (char* text = branch)
         {
-            return Module1.BrowserChangeBrowsePosition(b, direction, text);
+            return Module1.BrowserChangeBrowsePosition(b, (int)direction, text);
         }
     }
 
