@@ -48,8 +48,8 @@ internal class ModuleLoadException : Exception
 
 internal unsafe partial class Module1
 {
-    // The start-up flags, the number of initialized modules and the process exit list (its encoded bounds and
-    // size).
+    // The start-up flags, the number of initialized modules and the process exit list (its encoded
+    // bounds and size).
     internal static bool PerProcessStartupDone;
     internal static bool StartupFlag;
     internal static bool NativeStartupDone;
